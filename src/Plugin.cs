@@ -250,4 +250,20 @@ namespace EnemySoundboard
             Instance = null;
         }
     }
+
+    /// <summary>
+    /// The voice chat's own Update turns transmit on every frame. Running after it, Tick and then
+    /// KeepTransmitting hold transmit off until the clip's voice is live.
+    /// </summary>
+    [HarmonyPatch(typeof(PlayerVoiceChat), "Update")]
+    internal static class PlayerVoiceChatPatch
+    {
+        private static void Postfix(PlayerVoiceChat __instance)
+        {
+            var ui = SoundboardUI.Instance;
+            if (!ui) return;
+            ui.Tick();
+            ui.KeepTransmitting(__instance);
+        }
+    }
 }
