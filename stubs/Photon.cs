@@ -27,7 +27,7 @@ namespace Photon.Voice
     public class LocalVoice
     {
         public int FramesSent { get; internal set; }
-        public int[] TargetPlayers { get; set; }
+        public int[] TargetPlayers { get; }
     }
 
     public sealed class LocalVoiceAudioDummy : LocalVoice { public static readonly LocalVoiceAudioDummy Dummy = new LocalVoiceAudioDummy(); }
@@ -35,7 +35,7 @@ namespace Photon.Voice
 
 namespace Photon.Voice.Unity
 {
-    public enum SamplingRate { Sampling08000 = 8000, Sampling12000 = 12000, Sampling16000 = 16000, Sampling24000 = 24000, Sampling48000 = 48000 }
+    public enum SamplingRate { Sampling48000 = 48000 }
 
     public class Recorder : MonoBehaviour
     {

@@ -118,7 +118,7 @@ namespace UnityEngine
     public enum AudioClipLoadType { DecompressOnLoad, CompressedInMemory }
     public enum AudioDataLoadState { Loaded, Failed }
 
-    public static class AudioSettings { public static int outputSampleRate { get; set; } = 48000; }
+    public static class AudioSettings { public static int outputSampleRate { get; } = 48000; }
 
     public sealed class AudioClip : Object
     {
@@ -242,8 +242,8 @@ namespace UnityEngine
 
     public static class Screen
     {
-        public static int width { get; set; } = 1920;
-        public static int height { get; set; } = 1080;
+        public static int width { get; } = 1920;
+        public static int height { get; } = 1080;
     }
 
     public enum FontStyle { Normal, Bold }
