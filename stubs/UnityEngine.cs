@@ -128,7 +128,7 @@ namespace UnityEngine
         public int frequency { get; private set; }
         public float length => samples / (float)frequency;
         public AudioClipLoadType loadType { get; set; }
-        public AudioDataLoadState loadState { get; set; }
+        public AudioDataLoadState loadState { get; }
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
             new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, data = new float[lengthSamples * channels] };

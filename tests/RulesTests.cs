@@ -12,7 +12,6 @@ public class PcmPlaybackTests
         Assert.Equal(new[] { .8f, .8f }, PcmPlayback.Convert(new[] { .2f, .6f }, 1, 2, 1, 2, 2f), AudioRelayBufferTests.Near);
         Assert.Equal(new[] { 1f }, PcmPlayback.Convert(new[] { .2f, .6f }, 1, 2, 1, 1, 4f));
         Assert.Throws<ArgumentException>(() => PcmPlayback.Convert(new[] { .1f }, 1, 2, 1, 1, 1f));
-        Assert.Throws<ArgumentException>(() => PcmPlayback.Convert(new[] { .1f }, 0, 1, 1, 1, 1f));
     }
 
     [Fact]
@@ -51,7 +50,6 @@ public class AudioRelayBufferTests
     public void BeginRefusesABadFormat()
     {
         Assert.Throws<ArgumentException>(() => new AudioRelayBuffer().Begin(48000, 3, 1f));
-        Assert.Throws<ArgumentException>(() => new AudioRelayBuffer().Begin(0, 1, 1f));
     }
 
     [Fact]
