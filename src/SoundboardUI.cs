@@ -337,9 +337,11 @@ public sealed class SoundboardUI : MonoBehaviour
         if (!validates) { skipped++; return; }
         var label = NiceName(action).Replace("sound", "").Replace("Sound", "").Trim();
         if (label.Length == 0) label = "Dzwiek";
-        // The number counts this enemy's earlier candidates with the same label. The double-space
-        // "  #" keeps "Attack" from matching "Attack Big", giving "Attack  #1", "Attack  #2".
-        var number = candidates.Count(e => e.Enemy == enemy && e.Label.StartsWith(label + "  #")) + 1;
+        // The number follows the highest one this enemy already has with the same label, in earlier
+        // scans' entries or this scan's candidates. The double-space "  #" keeps "Attack" from
+        // matching "Attack Big", giving "Attack  #1", "Attack  #2".
+        var number = entries.Concat(candidates).Where(e => e.Enemy == enemy && e.Label.StartsWith(label + "  #"))
+            .Select(e => int.TryParse(e.Label.Substring(label.Length + 3), out var n) ? n : 0).DefaultIfEmpty().Max() + 1;
         candidates.Add(new Entry { Clip = clip, Enemy = enemy, Category = SoundCatalogRules.Category(action, clip.name), Label = label + "  #" + number,
             Volume = Mathf.Clamp(volume, .05f, 1f) });
     }
