@@ -210,10 +210,10 @@ public sealed class SoundboardUI : MonoBehaviour
             var setup = setups[index];
             if (!setup || setup.spawnObjects == null) continue;
             status = "Przygotowanie katalogu: " + (index + 1) + " / " + setups.Length;
-            foreach (var weight in setup.spawnObjects)
+            foreach (var spawnObject in setup.spawnObjects)
             {
-                if (weight == null) continue;
-                try { var prefab = weight.Prefab; if (prefab) Scan(prefab.GetComponentsInChildren<MonoBehaviour>(true), NiceName(prefab.name), seen); }
+                if (spawnObject == null) continue;
+                try { var prefab = spawnObject.Prefab; if (prefab) Scan(prefab.GetComponentsInChildren<MonoBehaviour>(true), NiceName(prefab.name), seen); }
                 catch (Exception error) { Plugin.Log("Prefab skipped: " + error.Message); }
                 yield return null;
             }
