@@ -409,12 +409,12 @@ public sealed class SoundboardUI : MonoBehaviour
             // FramesSent is captured as a baseline, so "sent" counts only this clip's frames. The
             // deadline becomes clip length plus 3 s.
             voice = localVoice; initialFrames = voice.FramesSent;
-            var e = playing; playStarted = now; deadline = now + e.Clip.length + 3f;
-            preview.clip = e.Clip; localGain = e.Volume; preview.volume = 1f;
+            playStarted = now; deadline = now + playing.Clip.length + 3f;
+            preview.clip = playing.Clip; localGain = playing.Volume; preview.volume = 1f;
             // Transmission and the local preview start together here. The preview is what feeds
             // the relay, so no samples are produced before the voice can send them.
             recorder.TransmitEnabled = true; preview.Play();
-            status = e.Enemy + " / " + e.Label;
+            status = playing.Enemy + " / " + playing.Label;
             Plugin.Log("Voice source ready: " + status);
         }
         else if (voice != localVoice) { Stop(); status = "Kanal glosowy zostal przelaczony."; return; }
