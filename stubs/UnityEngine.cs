@@ -232,11 +232,9 @@ namespace UnityEngine
 
     public sealed class Texture2D : Texture
     {
-        private readonly Color[] pixels;
-        private readonly int width;
-        public Texture2D(int width, int height) { this.width = width; pixels = new Color[width * height]; }
+        public Texture2D(int width, int height) { }
         public static Texture2D whiteTexture { get; } = new Texture2D(1, 1);
-        public void SetPixel(int x, int y, Color color) => pixels[y * width + x] = color;
+        public void SetPixel(int x, int y, Color color) { }
         public void Apply() { }
     }
 
@@ -254,7 +252,6 @@ namespace UnityEngine
     {
         public Texture2D background;
         public Color textColor;
-        internal GUIStyleState Copy() => (GUIStyleState)MemberwiseClone();
     }
 
     public sealed class GUIStyle
@@ -268,12 +265,8 @@ namespace UnityEngine
         public GUIStyleState normal = new GUIStyleState(), hover = new GUIStyleState(), active = new GUIStyleState();
 
         public GUIStyle() { }
-        public GUIStyle(GUIStyle other)
-        {
-            fontSize = other.fontSize; fontStyle = other.fontStyle; wordWrap = other.wordWrap; alignment = other.alignment;
-            padding = other.padding; clipping = other.clipping;
-            normal = other.normal.Copy(); hover = other.hover.Copy(); active = other.active.Copy();
-        }
+        /// <summary>Copies nothing: no style is read, as nothing is rendered.</summary>
+        public GUIStyle(GUIStyle other) { }
     }
 
     public sealed class GUISkin
